@@ -1,0 +1,6 @@
+namespace YaRpc.Connections.JavaRmi
+{
+    public class YaRpcConnectionJavaRmi : YaRpcConnectionBase
+    {
+    }
+}
