@@ -12,9 +12,7 @@ namespace YaRpc.Core
 {
     using YaRpc.Connections;
     using YaRpc.Connections.Native;
-    using YaRpc.Exceptions;
     using YaRpc.InternalUtils;
-    using YaRpc.Protocols.Native;
     using YaRpc.Tools;
     using YaRpc.Transports;
 

@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Reflection.Emit;
 using YaRpc.Core;
-using YaRpc.Core.RemotingInterface;
 
 namespace YaRpc.Tools
 {

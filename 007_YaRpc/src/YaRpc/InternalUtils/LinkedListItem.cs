@@ -104,6 +104,15 @@ namespace YaRpc.InternalUtils
                 return _next == null;
             }
         }//end of IsLastItem
+
+
+        /// <summary>
+        ///   The IsLinked property indicates whether the item belongs to a LinkedListEx.
+        /// </summary>
+        public bool IsLinked
+        {
+            get { return _owner != null; }
+        }//end of IsLinked
         #endregion
 
 

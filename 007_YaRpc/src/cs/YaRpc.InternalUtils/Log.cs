@@ -123,5 +123,32 @@ namespace YaRpc.InternalUtils
     {
       Event("Exception occured (will be rethrown): {0}", ex);
     }
+
+
+    internal static IDisposable Scope(string methodName, string paremetersFormat, params object[] args)
+    {
+      if (!Enabled) return null;
+
+      Enter(methodName, paremetersFormat, args);
+      return new ExitOnDispose(methodName);
+    }
+
+
+    private sealed class ExitOnDispose: IDisposable
+    {
+      private readonly string _methodName;
+
+
+      public ExitOnDispose(string methodName)
+      {
+        _methodName = methodName;
+      }
+
+
+      public void Dispose()
+      {
+        Exit(_methodName);
+      }
+    }
   }
 }
