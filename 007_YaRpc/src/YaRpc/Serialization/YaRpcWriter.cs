@@ -311,6 +311,13 @@ namespace YaRpc.Serialization
 				_stream.Write_PutBytesMax8(ptr, 8);
 		}
 
+		public void Write(decimal value)
+		{
+			int[] bits = decimal.GetBits(value);
+			for (int i = 0; i < bits.Length; i++)
+				Write(bits[i]);
+		}
+
 		public void Write(DateTime dateTime)
 		{
 			Write(dateTime.ToBinary());
@@ -1011,6 +1018,20 @@ namespace YaRpc.Serialization
 			int diff = (int)(posAligned - posCur);
 			if (diff > 0)
 				WriteZeroBytes(diff);
+		}
+
+		public void WriteZeroBytes(int count)
+		{
+			if (count < 0)
+				throw ThrowHelper.CountNegative();
+			if (_zeroByteArray == null)
+				_zeroByteArray = new byte[ZERO_BYTE_ARRAY_LENGTH];
+			while (count > 0)
+			{
+				int chunk = Math.Min(count, ZERO_BYTE_ARRAY_LENGTH);
+				_stream.Write_PutBytes(_zeroByteArray, 0, chunk);
+				count -= chunk;
+			}
 		}
 
 		public void Flush()

@@ -116,8 +116,8 @@ namespace YaRpc.Connections.Native
 
 				while(notNullCount-- > 0)
 				{
-					writer.WriteString(null);
-					writer.WriteString(null);
+					writer.WriteString((string)null);
+					writer.WriteString((string)null);
 				}
 			}
 		}
@@ -155,8 +155,8 @@ namespace YaRpc.Connections.Native
 
 				while(notNullCount-- > 0)
 				{
-					writer.WriteString(null);
-					writer.WriteString(null);
+					writer.WriteString((string)null);
+					writer.WriteString((string)null);
 				}
 			}
 		}

@@ -571,6 +571,58 @@ namespace YaRpc.Serialization
         Write_PutBytesMax8( buffer, count);
     }
 
+    public unsafe void Write_PutBytes( byte[] buffer)
+    {
+      if(buffer == null)
+        throw new ArgumentNullException("buffer");
+
+      Write_PutBytes( buffer, 0, buffer.Length);
+    }
+
+    public unsafe void Write_PutBytes( byte[] buffer, int offset, int count)
+    {
+      if(buffer == null)
+        throw new ArgumentNullException("buffer");
+      if(offset < 0)
+        throw InternalUtils.ThrowHelper.OffsetNegative();
+      if(count < 0)
+        throw InternalUtils.ThrowHelper.CountNegative();
+      if(buffer.Length - offset < count)
+        throw InternalUtils.ThrowHelper.OffsetPlusCountGreaterThanBufferLength(offset, count, buffer.Length);
+
+      if(count == 0)
+        return;
+
+      fixed( byte* bufferPointer = &buffer[offset])
+      {
+        Write_PutBytesInternal( bufferPointer, count);
+      }
+    }
+
+    public unsafe void Write_PutBytesMax8( void* source, int count)
+    {
+      byte* srcPointer = (byte*) source;
+
+      if(_writeBuffer.Length - _writeBufferOffset >= count)
+      {
+        for(int i = 0; i < count; i++)
+          _writeBuffer[_writeBufferOffset++] = srcPointer[i];
+        return;
+      }
+
+      for(int i = 0; i < count; i++)
+        Write_PutByte( srcPointer[i]);
+    }
+
+    // puts the bytes in the reverse order (changes the endianness of a value)
+    public unsafe void Write_PutBytesMax8Reoder( void* source, int count)
+    {
+      byte* srcPointer = (byte*) source;
+
+      for(int i = count - 1; i >= 0; i--)
+        Write_PutByte( srcPointer[i]);
+    }
+
     public void Write_PutByte( byte value)
     {
       while(true)
@@ -877,6 +929,58 @@ namespace YaRpc.Serialization
       {
         throw InternalUtils.ThrowHelper.Stream_EndOfStream();
       }
+    }
+
+    public unsafe void Read_GetBytesMax8( void* destination, int count)
+    {
+      if(count > _readRemainingBytes)
+        throw InternalUtils.ThrowHelper.Stream_EndOfStream();
+
+      byte* trgPointer = (byte*) destination;
+
+      if(_readBuffer.Length - _readBufferOffset >= count)
+      {
+        for(int i = 0; i < count; i++)
+          trgPointer[i] = _readBuffer[_readBufferOffset++];
+        _readRemainingBytes -= count;
+        return;
+      }
+
+      for(int i = 0; i < count; i++)
+        trgPointer[i] = Read_GetByte();
+    }
+
+    // compares the next bytes of the stream with the buffer as MemoryCompare does, without moving the read position
+    internal unsafe int Read_CompareInternal( byte* buffer, int count)
+    {
+      if(count > _readRemainingBytes)
+        throw InternalUtils.ThrowHelper.Stream_EndOfStream();
+
+      int ordinal = _readBufferOrdinal;
+      int offset = _readBufferOffset;
+
+      while(count > 0)
+      {
+        byte[] current = _buffers[ordinal];
+        int size = Math.Min( count, current.Length - offset);
+
+        if(size > 0)
+        {
+          fixed( byte* currentPointer = &current[offset])
+          {
+            int result = MemoryCompare( currentPointer, buffer, size);
+            if(result != 0)
+              return result;
+          }
+        }
+
+        buffer += size;
+        count -= size;
+        ordinal++;
+        offset = 0;
+      }
+
+      return 0;
     }
 
     public byte Read_GetByte()
