@@ -217,7 +217,7 @@ namespace YaRpc.Tools
                         inputs = yarpcInputs;
 
                     // Invoke the method
-                    Object result = mde._methodInfo.Invoke(this, inputs);
+                    Object result = mde._methodInfo.Invoke(_remotable, inputs);
 
                     // Build YaRpcResponse
                     int outputsCount = mde._outputsCount;
@@ -306,7 +306,7 @@ namespace YaRpc.Tools
                     innerInputs[mde._inputsCount+1] = ar;
 
                     // Invoke the method
-                    mde._methodInfo.Invoke(this, innerInputs);
+                    mde._methodInfo.Invoke(_remotable, innerInputs);
 
                     // Return the async result
                     return ar;
@@ -352,9 +352,9 @@ namespace YaRpc.Tools
                     MethodDefinitionEx mde = (MethodDefinitionEx) obj;
 
                     // Call EndMethod()
-                    Object[] endMethodInputs = new Object[mde._outputsCount+1];
+                    Object[] endMethodInputs = new Object[mde._outputsCount + (mde._hasReturnValue ? 0 : 1)];
                     endMethodInputs[0] = asyncResult;
-                    Object retVal = mde._endMethodInfo.Invoke(this, endMethodInputs);
+                    Object retVal = mde._endMethodInfo.Invoke(_remotable, endMethodInputs);
 
                     // Build YaRpcResponse
                     if (mde._outputsCount == 0)

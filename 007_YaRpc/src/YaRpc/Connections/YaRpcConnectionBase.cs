@@ -949,6 +949,10 @@ namespace YaRpc.Connections
 					}
 				}
 
+				// Notify the manager
+				if (notifyManager && oldState != STATE_NONE)
+					YaRpcManager.NotifyConnectionClosed(this);
+
 				// Notify listeners
 				if (ConnectionClosed != null)
 					ConnectionClosed(this, EventArgs.Empty);

@@ -1149,7 +1149,7 @@ namespace YaRpc.Transports
                 _socket.Bind(endpoint);
                 _socket.Listen(listenBacklog);
                 for (int i = simultaneousAccepts - 1; i >= 0; i--)
-                    _socket.BeginAccept(null, 0, _socketAcceptCallback, null);
+                    _socket.BeginAccept(_socketAcceptCallback, null);
             }
             catch (Exception exc)
             {
@@ -1200,7 +1200,7 @@ namespace YaRpc.Transports
                 //   incomming connection to this particular port
                 try
                 {
-                    _socket.BeginAccept(null, 0, _socketAcceptCallback, null);
+                    _socket.BeginAccept(_socketAcceptCallback, null);
                 }
                 catch (Exception exc)
                 {
