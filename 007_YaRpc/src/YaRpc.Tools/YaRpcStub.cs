@@ -242,6 +242,8 @@ namespace YaRpc.Tools
                 {
                     if (Log.Enabled)
                         Log.Exception(ex);
+                    if (ex is System.Reflection.TargetInvocationException)
+                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     throw;
                 }
             }
@@ -315,6 +317,8 @@ namespace YaRpc.Tools
                 {
                     if (Log.Enabled)
                         Log.Exception(ex);
+                    if (ex is System.Reflection.TargetInvocationException)
+                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     throw;
                 }
             }
@@ -386,7 +390,7 @@ namespace YaRpc.Tools
                             " user callback): {0}", ex);
 
                     if (ar != null)
-                        ar.Failed(ex);
+                        ar.Failed(ex is System.Reflection.TargetInvocationException ? ex.InnerException : ex);
                     else
                         throw;
                 }

@@ -232,7 +232,7 @@ namespace YaRpc.Connections.Native
 			MessageType msgType = exception == null ? MessageType.Response : MessageType.Exception;
 			MessageResponseFlags flags = MessageResponseFlags.None;
 
-			if((callInfo.MethodDefinition.Flags & YaRpcMethodFlags.ExactOutputsMatch) != 0)
+			if(callInfo.MethodDefinition != null && (callInfo.MethodDefinition.Flags & YaRpcMethodFlags.ExactOutputsMatch) != 0)
 			{
 				flags |= MessageResponseFlags.ExactOutputsMatch;
 			}
