@@ -263,14 +263,14 @@ namespace YaRpc.Tests
       IDictionary records = (IDictionary)typeof(YaRpcManager).GetField("_listenMotherTransports", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
       using (WorkerServer server = new WorkerServer(17316))
       {
-        int closedEvents = 0;
-        server.Connection.ConnectionClosed += (sender, e) => closedEvents++;
+        ManualResetEvent clientClosed = new ManualResetEvent(false);
+        server.Connection.ConnectionClosed += (sender, e) => clientClosed.Set();
         Assert.Equal(1, server.Proxy.Slow(1));
         Assert.True(records.Contains(server.Accepted));
 
         ThreadPool.QueueUserWorkItem(state => { Thread.Sleep(300); server.Connection.Close(false); });
         Assert.Throws<YaRpcRemoteCallException>(() => server.Proxy.Slow(3000));
-        Assert.Equal(1, closedEvents);
+        Assert.True(clientClosed.WaitOne(5000));
         for (int i = 0; i < 100 && server.Accepted.State != YaRpcConnectionState.Closed; i++)
           Thread.Sleep(50);
         Assert.False(records.Contains(server.Accepted));
