@@ -30,16 +30,7 @@ namespace YaRpc.Serialization
 		{
 			if (stream == null)
 				throw new ArgumentNullException("stream");
-			if (encoding == null)
-			{
-				_encoding = _utf8Encoding;
-			}
-			else
-			{
-				if (encoding.GetMaxByteCount(1) > 8)
-					throw ThrowHelper.Writer_EncodingMaxByteCountInvalid();
-				_encoding = encoding;
-			}
+			_encoding = YaRpcWriter.CheckEncoding(encoding);
 			_stream = stream;
 			_reorderBytes = (bigEndian != YaRpcWriter.HW_IS_BIG_ENDIAN);
 		}
@@ -60,8 +51,6 @@ namespace YaRpc.Serialization
 		Decoder _decoder;
 
 		bool _reorderBytes;
-
-		static readonly Encoding _utf8Encoding = new UTF8Encoding(false, true);
 		#endregion data members
 
 		#region primitive Read methods

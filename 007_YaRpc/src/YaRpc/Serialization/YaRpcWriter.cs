@@ -33,18 +33,21 @@ namespace YaRpc.Serialization
 		{
 			if (stream == null)
 				throw new ArgumentNullException("stream");
-			if (encoding == null)
-			{
-				_encoding = _utf8Encoding;
-			}
-			else
-			{
-				if (encoding.GetMaxByteCount(1) > 8)
-					throw ThrowHelper.Writer_EncodingMaxByteCountInvalid();
-				_encoding = encoding;
-			}
+			_encoding = CheckEncoding(encoding);
 			_stream = stream;
 			_reorderBytes = (bigEndian != HW_IS_BIG_ENDIAN);
+		}
+
+		/// <summary>
+		/// The encoding to use for the given one: UTF-8 for null, the given one when it needs at most 8 bytes per character.
+		/// </summary>
+		internal static Encoding CheckEncoding(Encoding encoding)
+		{
+			if (encoding == null)
+				return _utf8Encoding;
+			if (encoding.GetMaxByteCount(1) > 8)
+				throw ThrowHelper.Writer_EncodingMaxByteCountInvalid();
+			return encoding;
 		}
 
 
