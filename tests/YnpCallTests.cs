@@ -172,6 +172,42 @@ namespace YaRpc.Tests
     }
 
     [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ReaderReadsWhatTheWriterWroteInEitherByteOrder(bool bigEndian)
+    {
+      YaRpc.Serialization.YaRpcSmartStream stream = new YaRpc.Serialization.YaRpcSmartStream();
+      YaRpc.Serialization.YaRpcWriter writer = new YaRpc.Serialization.YaRpcWriter(stream, null, bigEndian);
+      Guid guid = Guid.NewGuid();
+      writer.Write((short)-2);
+      writer.Write(0x01020304);
+      writer.Write(-5L);
+      writer.Write(2.5f);
+      writer.Write(-0.125);
+      writer.Write(-1.5m);
+      writer.Write(guid);
+      writer.Write('\u20ac');
+      writer.WriteZetCode(long.MinValue);
+      writer.WriteString(new string('x', 300));
+      writer.WriteString("too long");
+      writer.Flush();
+      Assert.Equal(bigEndian ? 1 : 4, stream.GetFirstBuffer()[2]);
+
+      YaRpc.Serialization.YaRpcReader reader = new YaRpc.Serialization.YaRpcReader(stream, null, bigEndian);
+      Assert.Equal((short)-2, reader.ReadInt16());
+      Assert.Equal(0x01020304, reader.ReadInt32());
+      Assert.Equal(-5L, reader.ReadInt64());
+      Assert.Equal(2.5f, reader.ReadSingle());
+      Assert.Equal(-0.125, reader.ReadDouble());
+      Assert.Equal(-1.5m, reader.ReadDecimal());
+      Assert.Equal(guid, reader.ReadGuid());
+      Assert.Equal('\u20ac', reader.ReadChar());
+      Assert.Equal(long.MinValue, reader.ReadZetCodeAsInt64());
+      Assert.Equal(new string('x', 300), reader.ReadString());
+      Assert.Throws<YaRpcSerializationException>(() => reader.ReadString(3));
+    }
+
+    [Theory]
     [InlineData(new byte[] { (byte)'Y', (byte)'N', (byte)'Q', 2 })]
     [InlineData(new byte[] { (byte)'Y', (byte)'N', (byte)'P', 1 })]
     public void MessageWithBadMagicOrVersionClosesTheConnection(byte[] start)
