@@ -2,6 +2,7 @@ namespace RObjects
 {
     #region Using Directives
     using System;
+    using System.Collections.Generic;
     #endregion
     public class RObject :
     #region Implements Interface(s)
@@ -45,6 +46,19 @@ namespace RObjects
         public void testNothing()
         {
             System.Console.Write("-");
+        }
+        public string SayHelloWorld(string clientName)
+        {
+            return "Hello World from " + clientName;
+        }
+        public Int64 GetSum(int a, int b)
+        {
+            return (Int64)a + b;
+        }
+        public List<string> ReverseArray(List<string> array)
+        {
+            array.Reverse();
+            return array;
         }
         #endregion
         #region Private Methods
