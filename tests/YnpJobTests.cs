@@ -266,12 +266,14 @@ namespace YaRpc.Tests
         ManualResetEvent clientClosed = new ManualResetEvent(false);
         server.Connection.ConnectionClosed += (sender, e) => clientClosed.Set();
         Assert.Equal(1, server.Proxy.Slow(1));
+        for (int i = 0; i < 100 && server.Accepted == null; i++)
+          Thread.Sleep(50);
         Assert.True(records.Contains(server.Accepted));
 
         ThreadPool.QueueUserWorkItem(state => { Thread.Sleep(300); server.Connection.Close(false); });
         Assert.Throws<YaRpcRemoteCallException>(() => server.Proxy.Slow(3000));
         Assert.True(clientClosed.WaitOne(5000));
-        for (int i = 0; i < 100 && server.Accepted.State != YaRpcConnectionState.Closed; i++)
+        for (int i = 0; i < 100 && records.Contains(server.Accepted); i++)
           Thread.Sleep(50);
         Assert.False(records.Contains(server.Accepted));
       }
