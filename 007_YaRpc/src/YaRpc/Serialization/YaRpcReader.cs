@@ -253,8 +253,8 @@ namespace YaRpc.Serialization
 		#region ReadArray with his InternalArray
 
 		/// <summary>
-		/// Reads an array written by <see cref="YaRpcWriter.WriteArrayInternal"/>, the tag <paramref name="signature"/> of which
-		/// has been read already (when <paramref name="context"/> is given).
+		/// Reads an array written by <see cref="YaRpcWriter.WriteArrayInternal"/> for native serialization, the tag
+		/// <paramref name="signature"/> of which has been read already.
 		/// </summary>
 		/// <returns>The number of elements read, -1 for a null array, less than -1 when the signature does not describe an array of <paramref name="arrayType"/>.</returns>
 		internal int ReadArrayInternal(ref Array array, int offset, Type arrayType,
@@ -271,17 +271,14 @@ namespace YaRpc.Serialization
 				return -2;
 			//
 			long tagPosition = _stream.Read_Position - 1;
-			if (context != null)
+			byte tag = (byte)(((byte)rootCommonType << 3) | jaggedDim);
+			if (signature == (byte)(0x80 | tag))
 			{
-				byte tag = (byte)(((byte)rootCommonType << 3) | jaggedDim);
-				if (signature == (byte)(0x80 | tag))
-				{
-					array = null;
-					return -1;
-				}
-				if (signature != tag)
-					return -2;
+				array = null;
+				return -1;
 			}
+			if (signature != tag)
+				return -2;
 			return ReadArrayCore(ref array, offset, arrayType, context, tagPosition, jaggedDim, rootTypeCode, rootCommonType);
 		}
 
@@ -290,11 +287,6 @@ namespace YaRpc.Serialization
 			byte jaggedDim, ElementTypeCode elementTypeCode, YaRpcNativeCommonType commonType)
 		{
 			int count = ReadZetCodeAsInt32();
-			if (count == -1 && context == null)
-			{
-				array = null;
-				return -1;
-			}
 			if (count < 0)
 				throw ThrowHelper.NativeSerializer_LengthNegative(arrayType, tagPosition, (byte)jaggedDim);
 			Type elementType = arrayType.GetElementType();
@@ -303,8 +295,7 @@ namespace YaRpc.Serialization
 			else if (array.Length - offset < count)
 				throw ThrowHelper.OffsetPlusCountGreaterThanBufferLength(offset, count, array.Length);
 			//Back-reference
-			if (context != null)
-				context.AddBackReference(tagPosition, array);
+			context.AddBackReference(tagPosition, array);
 			int endIndex = offset + count;
 
 			if (count > 0)
@@ -397,8 +388,7 @@ namespace YaRpc.Serialization
 							string[] stringArray = (string[])array;
 							for (int i = offset; i < endIndex; i++)
 							{
-								stringArray[i] = context == null ? ReadString()
-									: (string)YaRpcNativeSerializer.DeserializeInternal(context, Utils.TYPE_STRING, true);
+								stringArray[i] = (string)YaRpcNativeSerializer.DeserializeInternal(context, Utils.TYPE_STRING, true);
 							}
 							break;
 						case ElementTypeCode.IYaRpcNativeSerializable:
@@ -417,23 +407,20 @@ namespace YaRpc.Serialization
 					{
 						Array arrayElement = null;
 						long elementPosition = _stream.Read_Position;
-						if (context != null)
+						byte signature = ReadByte();
+						if (signature == 0)
 						{
-							byte signature = ReadByte();
-							if (signature == 0)
-							{
-								long backRefPosition = elementPosition + ReadZetCodeAsInt64();
-								arrayElement = context.GetBackReference(backRefPosition) as Array;
-								if (arrayElement == null || !elementType.IsInstanceOfType(arrayElement))
-									throw ThrowHelper.NativeSerializer_BackRefNotFound(elementType, elementPosition, signature, backRefPosition);
-								arrayOfArrays[i] = arrayElement;
-								continue;
-							}
-							if (signature == (byte)(0x80 | tag))
-								continue;
-							if (signature != tag)
-								throw ThrowHelper.NativeSerializer_SignatureInvalid(elementType, elementPosition, signature);
+							long backRefPosition = elementPosition + ReadZetCodeAsInt64();
+							arrayElement = context.GetBackReference(backRefPosition) as Array;
+							if (arrayElement == null || !elementType.IsInstanceOfType(arrayElement))
+								throw ThrowHelper.NativeSerializer_BackRefNotFound(elementType, elementPosition, signature, backRefPosition);
+							arrayOfArrays[i] = arrayElement;
+							continue;
 						}
+						if (signature == (byte)(0x80 | tag))
+							continue;
+						if (signature != tag)
+							throw ThrowHelper.NativeSerializer_SignatureInvalid(elementType, elementPosition, signature);
 						ReadArrayCore(ref arrayElement, 0, elementType, context, elementPosition, jaggedDim, elementTypeCode, commonType);
 						arrayOfArrays[i] = arrayElement;
 					}
