@@ -40,7 +40,8 @@ namespace YaRpc.Tests
     string RoundTrip(ref bool b, ref byte by, ref sbyte sb, ref short s, ref ushort us, ref int i, ref uint ui,
       ref long l, ref ulong ul, ref float f, ref double d, ref decimal m, ref DateTime dt, ref TimeSpan ts,
       ref Guid g, ref char c, ref string s1, ref string s2, ref string s3, ref string[] strings,
-      ref int[][] jagged, ref double[] nullArray, ref DateTime[] dates, ref Item item1, ref Item item2);
+      ref int[][] jagged, ref double[] nullArray, ref DateTime[] dates, ref Item item1, ref Item item2,
+      ref Guid[][] guids, ref TimeSpan[][] spans, ref Item[][] items);
   }
 
   public class CallsStub : YaRpcStub, ICalls
@@ -59,7 +60,8 @@ namespace YaRpc.Tests
     public string RoundTrip(ref bool b, ref byte by, ref sbyte sb, ref short s, ref ushort us, ref int i, ref uint ui,
       ref long l, ref ulong ul, ref float f, ref double d, ref decimal m, ref DateTime dt, ref TimeSpan ts,
       ref Guid g, ref char c, ref string s1, ref string s2, ref string s3, ref string[] strings,
-      ref int[][] jagged, ref double[] nullArray, ref DateTime[] dates, ref Item item1, ref Item item2)
+      ref int[][] jagged, ref double[] nullArray, ref DateTime[] dates, ref Item item1, ref Item item2,
+      ref Guid[][] guids, ref TimeSpan[][] spans, ref Item[][] items)
     {
       return ReferenceEquals(item1, item2) && ReferenceEquals(item1.Next, item1) ? "same item" : "other items";
     }
@@ -89,7 +91,8 @@ namespace YaRpc.Tests
     public string RoundTrip(ref bool b, ref byte by, ref sbyte sb, ref short s, ref ushort us, ref int i, ref uint ui,
       ref long l, ref ulong ul, ref float f, ref double d, ref decimal m, ref DateTime dt, ref TimeSpan ts,
       ref Guid g, ref char c, ref string s1, ref string s2, ref string s3, ref string[] strings,
-      ref int[][] jagged, ref double[] nullArray, ref DateTime[] dates, ref Item item1, ref Item item2)
+      ref int[][] jagged, ref double[] nullArray, ref DateTime[] dates, ref Item item1, ref Item item2,
+      ref Guid[][] guids, ref TimeSpan[][] spans, ref Item[][] items)
     {
       throw new NotSupportedException("Called through Call().");
     }
@@ -142,7 +145,9 @@ namespace YaRpc.Tests
           new DateTime(2009, 3, 4, 5, 6, 7, DateTimeKind.Utc), TimeSpan.FromTicks(-123456789), Guid.NewGuid(), '\u010d',
           repeated, repeated, null, new string[] { "a", null, "", repeated },
           new int[][] { new int[] { 1, 2 }, null, new int[0] }, null,
-          new DateTime[] { DateTime.MinValue, DateTime.MaxValue }, item, item };
+          new DateTime[] { DateTime.MinValue, DateTime.MaxValue }, item, item,
+          new Guid[][] { new Guid[] { Guid.NewGuid() }, null }, new TimeSpan[][] { new TimeSpan[] { TimeSpan.MaxValue } },
+          new Item[][] { new Item[] { item, null } } };
 
         object[] outputs = server.Proxy.Call("RoundTrip", args);
 
@@ -158,6 +163,11 @@ namespace YaRpc.Tests
         Assert.Equal(repeated, returned.Name);
         Assert.Same(returned, returned.Next);
         Assert.Same(returned, outputs[25]);
+        Assert.Equal((Guid[][])args[25], (Guid[][])outputs[26]);
+        Assert.Equal((TimeSpan[][])args[26], (TimeSpan[][])outputs[27]);
+        Item[][] items = (Item[][])outputs[28];
+        Assert.Same(returned, items[0][0]);
+        Assert.Null(items[0][1]);
       }
     }
 

@@ -643,19 +643,19 @@ namespace YaRpc.Serialization
 					rootCommonType = YaRpcNativeCommonType.Char;
 					return null;
 				case TypeCode.Object:
-					if (arrayElementType == Utils.TYPE_GUID)
+					if (elementType == Utils.TYPE_GUID)
 					{
 						rootTypeCode = ElementTypeCode.Guid;
 						rootCommonType = YaRpcNativeCommonType.Guid;
 						return null;
 					}
-					if (arrayElementType == Utils.TYPE_TIMESPAN)
+					if (elementType == Utils.TYPE_TIMESPAN)
 					{
 						rootTypeCode = ElementTypeCode.TimeSpan;
 						rootCommonType = YaRpcNativeCommonType.TimeSpan;
 						return null;
 					}
-					if (Utils.TYPE_IYARPC_NATIVE_SERIALIZABLE.IsAssignableFrom(arrayElementType))
+					if (Utils.TYPE_IYARPC_NATIVE_SERIALIZABLE.IsAssignableFrom(elementType))
 					{
 						rootTypeCode = ElementTypeCode.IYaRpcNativeSerializable;
 						rootCommonType = YaRpcNativeCommonType.ComplexType;
