@@ -174,6 +174,17 @@ namespace YaRpc.Tests
         server.Proxy.BeginCall("Fail", ar => { try { server.Connection.EndRemoteCall(ar); } catch (Exception ex) { error = ex; } done.Set(); }, "async");
         Assert.True(done.WaitOne(10000));
         Assert.IsType<YaRpcRemoteCallException>(error);
+
+        foreach (YaRpcRequestFlags flags in new[] { YaRpcRequestFlags.ExactOutputsMatch, YaRpcRequestFlags.ExactOutputsMatch | YaRpcRequestFlags.SlowResponseDeserialization })
+        {
+          IAsyncResult mismatched = server.Connection.BeginRemoteCall(new YaRpcRequest
+          {
+            ObjectKey = server.ObjectKey, MethodKey = "Slow", Inputs = new object[] { 10 }, Flags = flags,
+            InputsDefinition = new[] { new YaRpcValueDefinition(typeof(int), "milliseconds") }
+          }, null, null);
+          Assert.True(mismatched.AsyncWaitHandle.WaitOne(10000));
+          Assert.IsType<YaRpcNativeException>(Record.Exception(() => server.Connection.EndRemoteCall(mismatched)));
+        }
       }
     }
 
@@ -227,6 +238,12 @@ namespace YaRpc.Tests
 
         ((YaRpcConnectionBase)server.Connection).BlockIncomingRequests = false;
         Assert.Equal(5, server.Proxy.Nest(server.ObjectKey, 5));
+
+        YaRpcResponse response = null;
+        ManualResetEvent done = new ManualResetEvent(false);
+        server.Proxy.BeginCall("Nest", ar => { response = server.Connection.EndRemoteCall(ar); done.Set(); }, server.ObjectKey, 1);
+        Assert.True(done.WaitOne(10000));
+        Assert.Equal(1, response.Outputs[0]);
 
         int maxRecursion = YaRpcConnectionBase.MaxRecursion;
         YaRpcConnectionBase.MaxRecursion = 3;

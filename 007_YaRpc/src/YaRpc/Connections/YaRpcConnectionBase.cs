@@ -834,7 +834,7 @@ namespace YaRpc.Connections
 					{
 						pendingNestedCall = nestedToObj.NestedCall;
 
-						if (!nestedToObj.Finished && pendingNestedCall == null)
+						if (!nestedToObj.Finished && pendingNestedCall == null && nestedToObj.CallerBlock != null)
 						{
 							if (Log.Enabled)
 								Log.Event("Executing sync method on blocked causal thread.");
@@ -1043,7 +1043,15 @@ namespace YaRpc.Connections
 							return;
 						}
 
-						DeserializeMessageBottomHalf(remoteCallInfo);
+						try
+						{
+							DeserializeMessageBottomHalf(remoteCallInfo);
+						}
+						catch (Exception deserializationEx)
+						{
+							asyncResult.Failed(deserializationEx);
+							return;
+						}
 					}
 
 					Exception ex = response.Exception;
@@ -1072,7 +1080,15 @@ namespace YaRpc.Connections
 			try
 			{
 				RemoteCallInfo remoteCallInfo = (RemoteCallInfo)remoteCallInfoObj;
-				DeserializeMessageBottomHalf(remoteCallInfo);
+				try
+				{
+					DeserializeMessageBottomHalf(remoteCallInfo);
+				}
+				catch (Exception deserializationEx)
+				{
+					remoteCallInfo.AsyncResult.Failed(deserializationEx);
+					return;
+				}
 				Exception ex = remoteCallInfo.Response.Exception;
 				if (ex != null && (remoteCallInfo.Flags & YaRpcRequestFlags.NoExceptionThrowing) == 0)
 					remoteCallInfo.AsyncResult.Failed(ex);
