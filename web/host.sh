@@ -14,7 +14,7 @@ start() {
   if running "$RUN/fastcgi.pid" || running "$RUN/nginx.pid"; then
     echo "already running (web/host.sh stop first)" >&2; exit 1
   fi
-  for p in 002_part/WSexample 003_part/WebServicePerfTest; do
+  for p in WSexample/WSexample WebServicePerfTest/WebServicePerfTest; do
     dll="$WEB/bin/$(basename $p).dll"
     if [ ! -f "$dll" ] || [ -n "$(find "$ROOT/$p.csproj" "$(dirname "$ROOT/$p")/src" -newer "$dll")" ]; then
       dotnet build "$ROOT/$p.csproj" -nologo -v q -o "$WEB/bin" >&2
