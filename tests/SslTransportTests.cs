@@ -55,7 +55,7 @@ namespace YaRpc.Tests
     }
 
     /// <summary>
-    /// Job 8: YNP over SSL (ynp+ssl) through YaRpcTransportTcpSsl, with the test certificate
+    /// YNP over SSL (ynp+ssl) through YaRpcTransportTcpSsl, with the test certificate
     /// under tests/ssl (server.pfx, password "yarpc-test"; server.cer its public part).
     /// </summary>
     public class SslTransportTests
