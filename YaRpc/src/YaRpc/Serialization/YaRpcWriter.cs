@@ -67,11 +67,11 @@ namespace YaRpc.Serialization
 		{
 			_utf8Encoding = new UTF8Encoding(false, true);
 
-			bool a;
-			HW_IS_BIG_ENDIAN = !(a = IsLittleEndian());
+			bool littleEndian;
+			HW_IS_BIG_ENDIAN = !(littleEndian = IsLittleEndian());
 			HW_DOUBLE_WORDS_ARE_SWAPPED = DoubleWordsAreSwapped();
 			HW_MAYBE_MISALIGNED = MayBeMisaligned();
-			HW_IS_LITTLE_ENDIAN_MAYBE_MISALIGNED = a && HW_MAYBE_MISALIGNED;
+			HW_IS_LITTLE_ENDIAN_MAYBE_MISALIGNED = littleEndian && HW_MAYBE_MISALIGNED;
 		}
 
 		internal static bool IsLittleEndian()
@@ -88,30 +88,30 @@ namespace YaRpc.Serialization
 				  _misalignmentTestBuffer = new byte[16];
 				unsafe
 				{
-					fixed (byte* a = _misalignmentTestBuffer)
+					fixed (byte* buf = _misalignmentTestBuffer)
 					{
 						for (int i = 0; i < 15; i++)
 						{
-							*(ushort*)(a + i) = (ushort)(a - i);
-							if (*(ushort*)(a + i) != (ushort)(a - i))
+							*(ushort*)(buf + i) = (ushort)(buf - i);
+							if (*(ushort*)(buf + i) != (ushort)(buf - i))
 								return false;
 						}
 						for (int i = 0; i < 13; i++)
 						{
-							*(uint*)(a + i) = (uint)(a - i);
-							if (*(uint*)(a + i) != (uint)(a - i))
+							*(uint*)(buf + i) = (uint)(buf - i);
+							if (*(uint*)(buf + i) != (uint)(buf - i))
 								return false;
 						}
 						for (int i = 0; i < 9; i++)
 						{
-							*(ulong*)(a + i) = (ulong)(a - i);
-							if (*(ulong*)(a + i) != (ulong)(a - i))
+							*(ulong*)(buf + i) = (ulong)(buf - i);
+							if (*(ulong*)(buf + i) != (ulong)(buf - i))
 								return false;
 						}
 						for (int i = 1; i < 8; i++)
 						{
-							*(double*)(a + i) = (ulong)(a - i);
-							if (*(double*)(a + i) != (ulong)(a - i))
+							*(double*)(buf + i) = (ulong)(buf - i);
+							if (*(double*)(buf + i) != (ulong)(buf - i))
 								return false;
 						}
 					}
@@ -888,9 +888,9 @@ namespace YaRpc.Serialization
 							break;
 						case ElementTypeCode.IYaRpcNativeSerializable:
 							IYaRpcNativeSerializable[] yarpcSerializableArray = (IYaRpcNativeSerializable[])array;
-							for (int ipcSerArray = offset; ipcSerArray < endIndex; ipcSerArray++)
+							for (int iYarpcSerializableArray = offset; iYarpcSerializableArray < endIndex; iYarpcSerializableArray++)
 							{
-								YaRpcNativeSerializer.SerializeInternal(context, Utils.TYPE_IYARPC_NATIVE_SERIALIZABLE, yarpcSerializableArray[ipcSerArray], TypeCode.Object, true);
+								YaRpcNativeSerializer.SerializeInternal(context, Utils.TYPE_IYARPC_NATIVE_SERIALIZABLE, yarpcSerializableArray[iYarpcSerializableArray], TypeCode.Object, true);
 							}
 							break;
 						default: throw new ArgumentException("Unsup ElementTypeCode!");
