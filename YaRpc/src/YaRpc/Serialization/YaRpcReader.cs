@@ -288,7 +288,7 @@ namespace YaRpc.Serialization
 		{
 			int count = ReadZetCodeAsInt32();
 			if (count < 0)
-				throw ThrowHelper.NativeSerializer_LengthNegative(arrayType, tagPosition, (byte)jaggedDim);
+				throw ThrowHelper.NativeSerializer_LengthNegative(arrayType, tagPosition, jaggedDim);
 			Type elementType = arrayType.GetElementType();
 			if (array == null)
 				array = Array.CreateInstance(elementType, offset + count);
