@@ -185,11 +185,11 @@ namespace YaRpc.InternalUtils
 				if (!item.IsLastItem)
 					list.Rend(item.Next);
 
-				var key_inbound = SetMostSigBit(item.Data.CallGuid, true);
+				var key_outbound = SetMostSigBit(item.Data.CallGuid, true);
 				LinkedListItem<CallStackRecord> foundItem;
-				if (_stackItems.TryGetValue(key_inbound, out foundItem) && foundItem == item)
+				if (_stackItems.TryGetValue(key_outbound, out foundItem) && foundItem == item)
 				{
-					_stackItems.Remove(key_inbound);
+					_stackItems.Remove(key_outbound);
 				}
 				else
 				{
