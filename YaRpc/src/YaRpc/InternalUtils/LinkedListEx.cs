@@ -152,11 +152,10 @@ namespace YaRpc.InternalUtils
 		{
 			CheckItem(itemToRemove, "itemToRemove");
 
-			var removed = itemToRemove;
-			InternalRemove(removed);
+			InternalRemove(itemToRemove);
 			
-			removed._data = default(T);
-			removed._owner = null;
+			itemToRemove._data = default(T);
+			itemToRemove._owner = null;
 		}
 
 		public bool Remove(T data)

@@ -441,8 +441,7 @@ namespace YaRpc.Transports
             {
                 myAsyncResult = (MyAsyncResult) asyncResult.AsyncState;
                 myAsyncResult.TrackSynchronousCompletion(asyncResult.CompletedSynchronously);
-                int state = _state;
-                if (state == ST_CLOSED)
+                if (_state == ST_CLOSED)
                 {
                     throw new YaRpcTransportClosedException(_closeReason);
                 }
