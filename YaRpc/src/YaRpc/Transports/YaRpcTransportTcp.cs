@@ -362,7 +362,7 @@ namespace YaRpc.Transports
 
                 if (port < 0)
                     port = GetPortFromConfiguration(address, parameters);
-                if (port < 0 || port > 0xFFFF)
+                if (port < 0 || port > IPEndPoint.MaxPort)
                     throw new ArgumentException("The port number must be in range 0-65535 (address '" + address + "', port '" +
                             port.ToString(System.Globalization.CultureInfo.InvariantCulture) + "').");
  
@@ -1111,7 +1111,7 @@ namespace YaRpc.Transports
                 if (!IPAddress.TryParse(hostname, out ipAddress))
                     throw new ArgumentException("The host name must be an IP address (was '"
                             + hostname + "').");
-                if (port < 0 || port > 0xFFFF)
+                if (port < 0 || port > IPEndPoint.MaxPort)
                     throw new ArgumentException("The port number must be in range 0-65535" +
                             " (was " + port.ToString(System.Globalization.CultureInfo.InvariantCulture) + ").");
                 IPEndPoint endpoint = new IPEndPoint(ipAddress, port);
