@@ -417,11 +417,11 @@ namespace YaRpc.Connections
 					// Create call stack (if has not been created as a causal call)
 					if (!causalCallPushed)
 					{
-						CallStacksStatus callStacksStatus2;
+						CallStacksStatus callStacksStatus;
 						lock (_callStacks)
-							callStacksStatus2 = _callStacks.CreateCallStack(true, this, remoteCallInfo.CallGuid);
-						if (callStacksStatus2 != CallStacksStatus.Success)
-							throw new YaRpcException("Creation of new call-stack failed (" + callStacksStatus2 + ").");
+							callStacksStatus = _callStacks.CreateCallStack(true, this, remoteCallInfo.CallGuid);
+						if (callStacksStatus != CallStacksStatus.Success)
+							throw new YaRpcException("Creation of new call-stack failed (" + callStacksStatus + ").");
 					}
 
 					// Store RemoteCallInfo object to queue
@@ -639,11 +639,11 @@ namespace YaRpc.Connections
 						messageObj = null;
 					}
 				}
-				catch (Exception im)
+				catch (Exception deserializationEx)
 				{
 					if (Log.Enabled)
-						Log.Event("Deserialization of message thrown an exception: {0}", im);
-					ex = im;
+						Log.Event("Deserialization of message thrown an exception: {0}", deserializationEx);
+					ex = deserializationEx;
 				}
 
 				// Check if deserialization has failed

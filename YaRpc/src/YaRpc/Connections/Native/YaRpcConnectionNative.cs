@@ -656,7 +656,7 @@ namespace YaRpc.Connections.Native
 				return null;
 			}
 
-			Dictionary<string, string> rd = new Dictionary<string, string>();
+			Dictionary<string, string> contextData = new Dictionary<string, string>();
 
 			for(int i = 0; i < dictionaryEntriesCount; i++)
 			{
@@ -668,15 +668,15 @@ namespace YaRpc.Connections.Native
 					throw new YaRpcNativeException("The message received has invalid context data table - key is null.");
 				}
 
-				if(rd.ContainsKey(key))
+				if(contextData.ContainsKey(key))
 				{
 					throw new YaRpcNativeException("The message received has invalid context data table - key was not unique.");
 				}
 
-				rd.Add(key, value);
+				contextData.Add(key, value);
 			}
 
-			return rd;
+			return contextData;
 		}
 
 		protected object[] DeserializeValues(YaRpcReader reader, int valuesCount, IList<YaRpcValueDefinition> valueDefs)
