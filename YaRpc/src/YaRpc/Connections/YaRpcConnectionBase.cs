@@ -201,8 +201,7 @@ namespace YaRpc.Connections
 		/// </summary>
 		public YaRpcResponse RemoteCall(YaRpcRequest request)
 		{
-			YaRpcResponse response = (YaRpcResponse)InternalRemoteCall(request, false, null, null);
-			return response;
+			return (YaRpcResponse)InternalRemoteCall(request, false, null, null);
 		}
 
 		/// <summary>
@@ -210,8 +209,7 @@ namespace YaRpc.Connections
 		/// </summary>
 		public IAsyncResult BeginRemoteCall(YaRpcRequest request, AsyncCallback callback, object state)
 		{
-			IAsyncResult ar = (IAsyncResult)InternalRemoteCall(request, true, callback, state);
-			return ar;
+			return (IAsyncResult)InternalRemoteCall(request, true, callback, state);
 		}
 
 		/// <summary>
@@ -226,8 +224,7 @@ namespace YaRpc.Connections
 				YaRpcAsyncResult asyncResultObj = YaRpcAsyncResult.GetFrom(asyncResult);
 				asyncResultObj.End(); // for handling exceptions...
 				RemoteCallInfo remoteCallInfo = (RemoteCallInfo)asyncResultObj.Tag;
-				YaRpcResponse response = remoteCallInfo.Response;
-				return response;
+				return remoteCallInfo.Response;
 			}
 			catch (Exception ex)
 			{
@@ -404,11 +401,10 @@ namespace YaRpc.Connections
 										break;
 
 									default:
-										string str =
+										throw new YaRpcException(
 											"An error occured while looking for the causal call for the current connection (" + callStacksStatus +
 											"). This may be caused by the fact that some asynchronous remote method call made from current thread is still pending. You should set " +
-											YaRpcRequestFlags.NoRemoteNesting + " flag if this is the case.";
-										throw new YaRpcException(str);
+											YaRpcRequestFlags.NoRemoteNesting + " flag if this is the case.");
 								}
 							}
 						}
@@ -504,7 +500,7 @@ namespace YaRpc.Connections
 								if (ex != null)
 								{
 									if (Log.Enabled)
-										Log.Event("Remote call finished with exception (will be thrown): {0}", ((YaRpcResponse)remoteCallInfo.Response).Exception);
+										Log.Event("Remote call finished with exception (will be thrown): {0}", remoteCallInfo.Response.Exception);
 									if (!(ex is YaRpcRemoteCallException))
 										ex = new YaRpcRemoteCallException(ex);
 									throw ex;

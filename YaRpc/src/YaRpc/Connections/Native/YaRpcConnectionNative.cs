@@ -539,18 +539,14 @@ namespace YaRpc.Connections.Native
 				#endregion
 			}
 
-			RemoteCallInfo remoteCallInfo = info.RemoteCallInfo;
-
-			callInfoObj = remoteCallInfo;
+			callInfoObj = info.RemoteCallInfo;
 
 			if(info.IgnoreReason != null)
 			{
 				return info.IgnoreReason;
 			}
 
-			YaRpcResponse response = new YaRpcResponse();
-
-			return response;
+			return new YaRpcResponse();
 		}
 
 		protected override void DeserializeMessageBottomHalf(LocalCallInfo localCallInfo)
