@@ -338,9 +338,9 @@ namespace YaRpc.Connections
 					throw new InvalidOperationException("Remote call cannot be invoked if connection is in '" + (YaRpcConnectionState)state + "' state.");
 
 				// Reserve timeout time
-				int timeoutMs = -1;
+				int timeoutMs = Timeout.Infinite;
 				long timeSpanTicks = request.Timeout.Ticks;
-				if (timeSpanTicks > 10000 && timeSpanTicks <= 864000000000000L)
+				if (timeSpanTicks > TimeSpan.TicksPerMillisecond && timeSpanTicks <= 864000000000000L)
 					timeoutMs = (int)(timeSpanTicks / TimeSpan.TicksPerMillisecond);
 
 				// Create RemoteCallInfo object

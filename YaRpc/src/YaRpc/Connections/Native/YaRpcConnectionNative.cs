@@ -425,9 +425,9 @@ namespace YaRpc.Connections.Native
 					maxSize = 0;
 				}
 
-				if(maxSize > 0x7fffffff)
+				if(maxSize > int.MaxValue)
 				{
-					maxSize = 0x7fffffff;
+					maxSize = int.MaxValue;
 				}
 				#endregion
 
