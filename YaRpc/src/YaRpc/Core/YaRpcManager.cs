@@ -339,26 +339,26 @@ namespace YaRpc.Core
 
 		private static void ClientConnectionInitializeCallback(IAsyncResult asyncResult)
 		{
-			YaRpcAsyncResult asyncResult0;
+			YaRpcAsyncResult outerAsyncResult;
 
 
 
 			if(Log.Enabled) Log.Enter("YaRpcManager.ClientConnectionInitializeCallback", "asyncResult={0}", asyncResult);
 
-			asyncResult0 = null;
+			outerAsyncResult = null;
 
 			try
 			{
 				Connection connection;
 
 				
-				asyncResult0 = (YaRpcAsyncResult)asyncResult.AsyncState;
-				asyncResult0.TrackSynchronousCompletion(asyncResult.CompletedSynchronously);
+				outerAsyncResult = (YaRpcAsyncResult)asyncResult.AsyncState;
+				outerAsyncResult.TrackSynchronousCompletion(asyncResult.CompletedSynchronously);
 
-				connection = (Connection)asyncResult0.Tag;
+				connection = (Connection)outerAsyncResult.Tag;
 				connection.EndInitialize(asyncResult);
 
-				asyncResult0.Completed();
+				outerAsyncResult.Completed();
 
 				
 			}
@@ -366,8 +366,8 @@ namespace YaRpc.Core
 			{
 				if(Log.Enabled) Log.Event("Exception occured (will be delegated to user callback): {0}", ex);
 
-				if(asyncResult0 != null)
-					asyncResult0.Failed(ex);
+				if(outerAsyncResult != null)
+					outerAsyncResult.Failed(ex);
 				else
 					throw;
 			}
