@@ -73,10 +73,10 @@ namespace YaRpc.Tools
                             // Secondary, return value
                             if (method.ReturnParameter != null)
                             {
-                                Type type2 = method.ReturnType;
-                                if (type2 != typeof(void))
+                                Type returnType = method.ReturnType;
+                                if (returnType != typeof(void))
                                 {
-                                    outputs.Add(new YaRpcValueDefinition(type2, string.Empty));
+                                    outputs.Add(new YaRpcValueDefinition(returnType, string.Empty));
                                     info._hasReturnValue = true;
                                 }
                             }
@@ -176,10 +176,10 @@ namespace YaRpc.Tools
                             }
                             if (endMethod.ReturnParameter != null)
                             {
-                                Type type2 = endMethod.ReturnType;
-                                if (type2 != typeof(void))
+                                Type returnType = endMethod.ReturnType;
+                                if (returnType != typeof(void))
                                 {
-                                    outputs.Add(new YaRpcValueDefinition(type2, string.Empty));
+                                    outputs.Add(new YaRpcValueDefinition(returnType, string.Empty));
                                     info._hasReturnValue = true;
                                 }
                             }
