@@ -345,15 +345,15 @@ namespace YaRpc.Tools
                     YaRpcResponse response = new YaRpcResponse();
 
                     // This will validate if the callback was called twice
-                    Object obj = ar.ExchangeTag(response);
-                    if (!(obj is MethodDefinitionEx))
+                    Object previousTag = ar.ExchangeTag(response);
+                    if (!(previousTag is MethodDefinitionEx))
                     {
                         ar = null;
                         throw new YaRpcException((
         "Callback has been invoked twice, or the asyncResult parameter is not valid."));
                     }
 
-                    MethodDefinitionEx mde = (MethodDefinitionEx) obj;
+                    MethodDefinitionEx mde = (MethodDefinitionEx) previousTag;
 
                     // Call EndMethod()
                     Object[] endMethodInputs = new Object[mde._outputsCount + (mde._hasReturnValue ? 0 : 1)];
