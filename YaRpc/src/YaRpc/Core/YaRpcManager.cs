@@ -57,12 +57,12 @@ namespace YaRpc.Core
 
 			
 			defaultParameters = new Dictionary<string, object>();
-			defaultParameters["default_tcp_port"] = 1234;
+			defaultParameters["default_tcp_port"] = YaRpcConnectionNative.DEFAULT_TCP_PORT;
 			RegisterProtocol("ynp", typeof(YaRpcConnectionNative), typeof(YaRpcTransportTcp), defaultParameters);
 
 
 			defaultParameters = new Dictionary<string, object>();
-			defaultParameters["default_tcp_port"] = 1235;
+			defaultParameters["default_tcp_port"] = YaRpcConnectionNative.DEFAULT_TCP_SSL_PORT;
 			RegisterProtocol("ynp+ssl", typeof(YaRpcConnectionNative), typeof(YaRpcTransportTcpSsl), defaultParameters);
 		}
 
