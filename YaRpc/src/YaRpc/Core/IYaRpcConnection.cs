@@ -104,7 +104,7 @@ namespace YaRpc.Core
         /// in progress.</para>
         /// </summary>
         /// <exception cref="InvalidOperationException">The service is not running.</exception>
-        /// <exception cref="InvoliviationException">This type of messages are not allowed to be intervened
+        /// <exception cref="InvalidOperationException">This type of messages are not allowed to be intervened
         /// by the asynchronous remote calls in progress, and there is at least one active.</exception>
         /// <returns>Elapsed time.</returns>
         TimeSpan Ping();
