@@ -148,7 +148,7 @@ namespace YaRpc.Tests
     }
   }
 
-  public class YnpJobTests
+  public class YnpConnectionTests
   {
     [Fact]
     public void AsynchronousClientCallsEndThroughTheConnection()
