@@ -98,6 +98,8 @@ namespace YaRpc.Tests
     }
   }
 
+  public class UnboundProxy : YaRpcProxy { }
+
   /// <summary>A YNP server on loopback with a CallsStub registered, and a client connection to it.</summary>
   public sealed class YnpServer : IDisposable
   {
@@ -179,6 +181,7 @@ namespace YaRpc.Tests
         Assert.Throws<ArgumentException>(() => server.Proxy.Call("Sum"));
         Assert.Throws<ArgumentException>(() => server.Proxy.Call("Sum", new object[] { new int[] { 1 } }));
       }
+      Assert.Equal(typeof(UnboundProxy).FullName + "(:)", new UnboundProxy().ToString());
     }
 
     [Theory]
@@ -220,7 +223,8 @@ namespace YaRpc.Tests
     [Theory]
     [InlineData(new byte[] { (byte)'Y', (byte)'N', (byte)'Q', 2 })]
     [InlineData(new byte[] { (byte)'Y', (byte)'N', (byte)'P', 1 })]
-    public void MessageWithBadMagicOrVersionClosesTheConnection(byte[] start)
+    [InlineData(new byte[] { (byte)'Y', (byte)'N', (byte)'P', 2, 0, 0, 0, 0, 0, 0, 0, 0, 1 })]
+    public void MessageWithBadMagicVersionOrLengthClosesTheConnection(byte[] start)
     {
       using (YnpServer server = new YnpServer(17303))
       using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))

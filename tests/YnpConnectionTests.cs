@@ -304,6 +304,39 @@ namespace YaRpc.Tests
         Assert.True(closed.WaitOne(5000));
         Assert.Equal(YaRpcConnectionState.Closed, server.Accepted.State);
       }
+
+      IDictionary accepted = (IDictionary)typeof(YaRpcManager).GetField("_listenAcceptedConnections", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+      IDictionary listening = (IDictionary)typeof(YaRpcManager).GetField("_listenTransports", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+      using (WorkerServer server = new WorkerServer(17320))
+      {
+        object transport = listening[server.Address];
+        for (int i = 0; i < 100 && server.Accepted == null; i++)
+          Thread.Sleep(50);
+        Assert.True(YaRpcManager.StopListening(server.Address, true));
+        Assert.Equal(1, server.Proxy.Slow(1));
+        Assert.True(accepted.Contains(transport));
+        server.Connection.Close(false);
+        for (int i = 0; i < 100 && accepted.Contains(transport); i++)
+          Thread.Sleep(50);
+        Assert.False(accepted.Contains(transport));
+
+        YaRpcManager.StartListening(server.Address);
+        transport = listening[server.Address];
+        Assert.True(YaRpcManager.StopListening(server.Address, true));
+        Assert.False(accepted.Contains(transport));
+      }
+    }
+
+    [Fact]
+    public void StaleListEnumeratorFailsAfterClearAndRefill()
+    {
+      Type listType = typeof(YaRpcManager).Assembly.GetType("YaRpc.InternalUtils.LinkedListEx`1").MakeGenericType(typeof(int));
+      ICollection<int> list = (ICollection<int>)Activator.CreateInstance(listType, true);
+      list.Add(1);
+      IEnumerator<int> stale = list.GetEnumerator();
+      list.Clear();
+      list.Add(2);
+      Assert.Throws<InvalidOperationException>(() => stale.MoveNext());
     }
 
     [Fact]

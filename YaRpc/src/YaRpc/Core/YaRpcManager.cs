@@ -711,6 +711,10 @@ namespace YaRpc.Core
 						_listenAcceptedConnections.TryGetValue(listeningTransport, out acceptedConnections);
 						_listenAcceptedConnections.Remove(listeningTransport);
 					}
+					else if(_listenAcceptedConnections[listeningTransport].Count == 0)
+					{
+						_listenAcceptedConnections.Remove(listeningTransport);
+					}
 				}
 
 				#endregion
@@ -1375,6 +1379,9 @@ namespace YaRpc.Core
 							if(_listenAcceptedConnections.TryGetValue(motherTransport, out sameTransportConnections))
 							{
 								sameTransportConnections.Remove(connection);
+
+								if(sameTransportConnections.Count == 0 && !_listenTransports.ContainsValue(motherTransport))
+									_listenAcceptedConnections.Remove(motherTransport);
 							}
 						}
 					}

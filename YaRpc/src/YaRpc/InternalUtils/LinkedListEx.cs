@@ -115,7 +115,6 @@ namespace YaRpc.InternalUtils
 			_firstItem = null;
 			_lastItem = null;
 			_count = 0;
-			_modificationCount = 0;
 		}
 
 

@@ -487,7 +487,7 @@ namespace YaRpc.Serialization
       {
         int lastBufferSize = _writeBuffer.Length;
         int newBufferSizeLog2 = _lastBufferSizeLog2 + 1;
-        if( lastBufferSize * 2 < sizeHint)
+        if( (long) lastBufferSize * 2 < sizeHint)
         {
           newBufferSizeLog2 = InternalUtils.Utils.Log2( (uint) (sizeHint - 1)) + 1;
         }

@@ -69,7 +69,7 @@ namespace YaRpc.Tools
 
     public override string ToString()
     {
-      return GetType().FullName + "(" + _connection.ToString() + ":" + _objectKey.ToString() + ")";
+      return GetType().FullName + "(" + _connection + ":" + _objectKey + ")";
     }
 
 

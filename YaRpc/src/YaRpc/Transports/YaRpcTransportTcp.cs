@@ -688,7 +688,11 @@ namespace YaRpc.Transports
                     {
                         if (Log.Enabled) Log.Event("Oops, the thread which initiated the send "
                                     + "has terminated, reinitiating send.");
-                        BeginSend(source, realAsyncResult.AsyncCallback, realAsyncResult.AsyncState);
+                        if (source.BuffersCount == 1)
+                            SocketBeginSend(source.GetFirstBuffer(), 0, (int) source.Length,
+                                    _socketSendCallback, realAsyncResult);
+                        else
+                            SocketBeginSend(source.GetArraySegments(), _socketSendCallback, realAsyncResult);
                         return;
                     }
                     throw;

@@ -401,9 +401,9 @@ namespace YaRpc.Connections.Native
 				#region Read message body length and GUID:
 				long bodyLength = info.BodyLength = reader.ReadInt64();
 
-				if(bodyLength <= 0)
+				if(bodyLength <= 0 || bodyLength > int.MaxValue)
 				{
-					return "The YNP protocol message header declares zero or negative body length (" + bodyLength + ").";
+					return "The YNP protocol message header declares zero, negative or too large body length (" + bodyLength + ").";
 				}
 
 				info.CallGuid = reader.ReadGuid();
