@@ -80,6 +80,7 @@ namespace PerfTests
     {
       tests.PrepareTestData(inputArraySize);
       MeasureTime.Start("Test {0}: number of clients {1}, size of input array {2}", id, clientSize, inputArraySize);
+      tests.TestClient(TestCaseType.LONG_ARRAY, _ipAndPortOrConfig, clientSize, inputArraySize);
       MeasureTime.End("Test {0} finished", id);
     }
 

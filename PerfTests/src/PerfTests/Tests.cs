@@ -64,6 +64,10 @@ namespace PerfTests
       }
 
       // client
+      if (_protocol == "YNP" && !String.IsNullOrEmpty(_logFile))
+      {
+        YaRpcManager.EnableLoggingToFile(_logFile, false);
+      }
       List<Thread> _threads = new List<Thread>();
 
       for (int i = 0; i < _maxConcurrent; i++)
@@ -111,10 +115,11 @@ namespace PerfTests
       _ipAndPortOrConfig = args[2];
       string _numConcurrentStr = (args.Length == 4) ? args[3] : null;
 
-      if (args.Length == 5)
+      int _parsedConcurrent;
+      if (args.Length == 5 || (args.Length == 4 && _protocol == "YNP" && !Int32.TryParse(args[3], out _parsedConcurrent)))
       {
         _logFile = args[3];
-        _numConcurrentStr = args[4];
+        _numConcurrentStr = (args.Length == 5) ? args[4] : null;
       }
 
       if (_protocol != "YNP" && _protocol != "WS" && _protocol != "REM")
