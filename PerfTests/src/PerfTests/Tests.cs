@@ -27,6 +27,11 @@ namespace PerfTests
         return;
       }
 
+      if (_protocol == "YNP" && !String.IsNullOrEmpty(_logFile))
+      {
+        YaRpcManager.EnableLoggingToFile(_logFile, false);
+      }
+
       PerfTests.Tools.ITestScenario _remoteTest;
 
       if (_isServer)
@@ -35,10 +40,6 @@ namespace PerfTests
         switch (_protocol)
         {
           case "YNP":
-            if (!String.IsNullOrEmpty(_logFile))
-            {
-              YaRpcManager.EnableLoggingToFile(_logFile, false);
-            }
             _remoteTest = new PerfTests.YaRpc.YaRpcPerfTest();
             break;
           case "REM":
@@ -64,10 +65,6 @@ namespace PerfTests
       }
 
       // client
-      if (_protocol == "YNP" && !String.IsNullOrEmpty(_logFile))
-      {
-        YaRpcManager.EnableLoggingToFile(_logFile, false);
-      }
       List<Thread> _threads = new List<Thread>();
 
       for (int i = 0; i < _maxConcurrent; i++)
